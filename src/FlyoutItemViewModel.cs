@@ -109,7 +109,7 @@ public sealed class FlyoutItemViewModel(SectionItem item, string iconCacheDirect
     {
         get
         {
-            if (Item.Kind == ItemKind.Application) return Item.ExecutablePath ?? "";
+            if (Item.Kind == ItemKind.App) return Item.ExecutablePath ?? "";
             var ping = Item.Ping;
             // Only HTTP GET checks with a host produce a hint; other services give an empty
             // string.

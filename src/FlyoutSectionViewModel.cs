@@ -109,7 +109,7 @@ public sealed class FlyoutSectionViewModel : INotifyPropertyChanged
         // A whitespace-only query counts as no query, so collapsed sections stay collapsed.
         _queryActive = !string.IsNullOrWhiteSpace(query);
         // Only item sections are filtered; other kinds never fill Items here.
-        if (_section.Kind != SectionKind.Items)
+        if (_section.Kind != SectionKind.Widgets)
         {
             // Sections other than item sections stay visible whatever the query.
             SectionVisibility = Visibility.Visible;

@@ -262,9 +262,8 @@ public static class Monogram
     public static string Letter(string name)
     {
         var trimmed = name.Trim();
-        // Takes only the first UTF-16 unit, so a name that starts with a surrogate pair yields
-        // half a character.
-        return trimmed.Length == 0 ? "?" : trimmed[..1].ToUpperInvariant();
+        // A name that starts with a surrogate pair, such as an emoji, keeps both of its units.
+        return trimmed.Length == 0 ? "?" : trimmed[..(char.IsSurrogatePair(trimmed, 0) ? 2 : 1)].ToUpperInvariant();
     }
 
     public static Brush BrushFor(string name)
@@ -274,9 +273,9 @@ public static class Monogram
         // Unchecked wraparound is intended. For "ab": 97*31+98 = 3105, and 3105 % 9 = 0, which
         // gives "#5271FF".
         foreach (var c in name) unchecked { hash = hash * 31 + c; }
-        // Math.Abs(int.MinValue) throws OverflowException; every other hash maps to an index from
-        // 0 to 8.
-        var color = Palette[Math.Abs(hash) % Palette.Length];
+        // Widened to long, since Math.Abs(int.MinValue) throws; every hash maps to an index from 0
+        // to 8.
+        var color = Palette[Math.Abs((long)hash) % Palette.Length];
         return ColorTools.BrushFrom(color, "#64748B");
     }
 }

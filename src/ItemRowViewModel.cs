@@ -346,7 +346,7 @@ public sealed class ItemRowViewModel : INotifyPropertyChanged
         Item.Ping.Port = EditMethodIndex == 2 && int.TryParse(EditPort.Trim(), out var port) ? port : null;
         Item.Ping.IntervalSeconds = int.Parse(EditInterval.Trim());
         Item.Ping.TimeoutSeconds = int.Parse(EditTimeout.Trim());
-        Item.Ping.ShowBadge = EditBadgeIndex == 1 ? BadgeDisplay.InListOnly : BadgeDisplay.Off;
+        Item.Ping.ShowBadge = EditBadgeIndex == 1 ? BadgeDisplay.InListOnly : BadgeDisplay.OnIcon;
         Item.Ping.AuthHeader = string.IsNullOrWhiteSpace(EditAuthHeader) ? null : EditAuthHeader.Trim();
         Item.Ping.IgnoreCertificateErrors = EditIgnoreCert;
     }
