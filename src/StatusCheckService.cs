@@ -86,7 +86,8 @@ public sealed class StatusCheckService
     /// <summary>True when the target answers within the timeout; any failure is Offline.</summary>
     private static async Task<bool> ProbeAsync(PingConfig ping)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(1, ping.TimeoutSeconds)));
+        var limit = TimeSpan.FromSeconds(Math.Max(1, ping.TimeoutSeconds));
+        using var timeout = new CancellationTokenSource(limit);
         try
         {
             switch (ping.Method)
@@ -110,8 +111,7 @@ public sealed class StatusCheckService
                 default:
                     using (var icmp = new Ping())
                     {
-                        var reply = await icmp.SendPingAsync(HostOf(ping.HostOrUrl), TimeSpan.FromSeconds(Math.Max(1, ping.TimeoutSeconds)),
-                            cancellationToken: timeout.Token);
+                        var reply = await icmp.SendPingAsync(HostOf(ping.HostOrUrl), limit, cancellationToken: timeout.Token);
                         return reply.Status == IPStatus.Success;
                     }
             }
