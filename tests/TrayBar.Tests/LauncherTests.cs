@@ -23,7 +23,7 @@ public class LauncherTests
         await ItemLauncher.LaunchAsync(flow, "");
 
         Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 5);
-        for (var i = 0; i < 50 && (!File.Exists(output) || File.ReadAllLines(output).Length < 2); i++) await Task.Delay(100);
+        await TestDirs.WaitUntilAsync(() => File.Exists(output) && File.ReadAllLines(output).Length >= 2);
         Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(output));
     }
 
@@ -37,7 +37,7 @@ public class LauncherTests
 
         await ItemLauncher.LaunchAsync(new SectionItem { Kind = ItemKind.App, ExecutablePath = app }, app);
 
-        for (var i = 0; i < 50 && !File.Exists(Path.Combine(dir, "out.txt")); i++) await Task.Delay(100);
+        await TestDirs.WaitUntilAsync(() => File.Exists(Path.Combine(dir, "out.txt")));
         Assert.True(File.Exists(Path.Combine(dir, "out.txt")));
     }
 
@@ -56,7 +56,7 @@ public class LauncherTests
         await ItemLauncher.LaunchAsync(flow, "");
 
         Assert.Contains($"Could not start '{missing}'", File.ReadAllText(Path.Combine(settings.ConfigDirectory, "traybar.log")));
-        for (var i = 0; i < 50 && !File.Exists(output); i++) await Task.Delay(100);
+        await TestDirs.WaitUntilAsync(() => File.Exists(output));
         Assert.True(File.Exists(output));
     }
 }

@@ -54,7 +54,7 @@ public class SettingsTests
 
         Assert.Equal(1, changed);
         var path = Path.Combine(dir, "config.json");
-        for (var i = 0; i < 50 && !File.Exists(path); i++) await Task.Delay(100);
+        await TestDirs.WaitUntilAsync(() => File.Exists(path));
         Assert.True(new TrayBarSettingsService(dir).Current.AnalyticsEnabled);
     }
 }

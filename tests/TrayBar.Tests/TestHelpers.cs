@@ -32,6 +32,12 @@ internal static class TestDirs
         listener.Stop();
         return port;
     }
+
+    /// <summary>Waits up to five seconds for what a started process or a timer writes.</summary>
+    public static async Task WaitUntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 50 && !done(); i++) await Task.Delay(100);
+    }
 }
 
 /// <summary>
