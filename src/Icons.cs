@@ -125,7 +125,7 @@ public static class IconCache
         return Imaging.CreateBitmapSourceFromHIcon(
             ico.Handle,
             Int32Rect.Empty,
-            System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            BitmapSizeOptions.FromEmptyOptions());
     }
 
     /// <summary>

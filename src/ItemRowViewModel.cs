@@ -68,8 +68,8 @@ public sealed class ItemRowViewModel : INotifyPropertyChanged
     /// <summary>
     /// Exactly one of the image and the monogram is visible, because both test the same Icon value.
     /// </summary>
-    public System.Windows.Visibility ImageVisibility => Icon != null ? Visibility.Visible : Visibility.Collapsed;
-    public System.Windows.Visibility MonogramVisibility => Icon == null ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility ImageVisibility => Icon != null ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility MonogramVisibility => Icon == null ? Visibility.Visible : Visibility.Collapsed;
     public string MonogramText
     {
         get
