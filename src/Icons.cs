@@ -59,8 +59,7 @@ public static class ShortcutResolver
             if (shellType is null) return null;
             dynamic shell = Activator.CreateInstance(shellType)!;
             dynamic shortcut = shell.CreateShortcut(lnkPath);
-            string target = (string)shortcut.TargetPath;
-            return (target, (string)shortcut.Arguments);
+            return ((string)shortcut.TargetPath, (string)shortcut.Arguments);
         }
         catch
         {
